@@ -1,0 +1,10 @@
+namespace BradeTix;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.Run(new InstallForm());
+    }
+}
