@@ -712,10 +712,15 @@ public class InstallForm : Form
         string batDir = installDir.Replace("%", "%%");
         // chcp 65001 switches the console to UTF-8 so the Chinese names in this script are read
         // correctly. The two-second wait and the taskkill come before rmdir because a running exe
-        // keeps its file locked. The start-menu and desktop paths here must match the folder and
-        // .lnk names used in DoInstall. AppName is the same text as the shortcut file name, so
+        // keeps its file locked. This script lives in the folder it removes. It first leaves that
+        // folder, which the shortcut and Explorer make its working directory and which can't be
+        // removed while it is one. cmd reads a batch file a line at a time while it runs, so
+        // everything from that rmdir on stands in one ( ) block, which cmd reads whole before
+        // running it; the shortcut removals and the last lines still run once the script is gone.
+        // The start-menu and desktop paths here must match the folder and .lnk names used in
+        // DoInstall. AppName is the same text as the shortcut file name, so
         // changing either one means changing both.
-        string batContent = $"@echo off\nchcp 65001 >nul\necho 正在卸载 {AppName}...\necho.\ntimeout /t 2 /nobreak >nul\ntaskkill /f /im \"{AppExe}\" 2>nul\nrmdir /s /q \"{batDir}\"\ndel /q \"%APPDATA%\\Microsoft\\Windows\\Start Menu\\Programs\\{AppName}\" 2>nul\nrmdir /s /q \"%APPDATA%\\Microsoft\\Windows\\Start Menu\\Programs\\{AppName}\" 2>nul\ndel /q \"%USERPROFILE%\\Desktop\\{AppName}.lnk\" 2>nul\necho.\necho 卸载完成！\ntimeout /t 3 /nobreak >nul";
+        string batContent = $"@echo off\nchcp 65001 >nul\necho 正在卸载 {AppName}...\necho.\ntimeout /t 2 /nobreak >nul\ntaskkill /f /im \"{AppExe}\" 2>nul\ncd /d \"%TEMP%\"\n(\nrmdir /s /q \"{batDir}\"\ndel /q \"%APPDATA%\\Microsoft\\Windows\\Start Menu\\Programs\\{AppName}\" 2>nul\nrmdir /s /q \"%APPDATA%\\Microsoft\\Windows\\Start Menu\\Programs\\{AppName}\" 2>nul\ndel /q \"%USERPROFILE%\\Desktop\\{AppName}.lnk\" 2>nul\necho.\necho 卸载完成！\ntimeout /t 3 /nobreak >nul\n)";
         // Written without a byte-order mark. A BOM would sit in front of "@echo off", and cmd
         // would fail to run the first line.
         System.IO.File.WriteAllText(batPath, batContent, new System.Text.UTF8Encoding(false));

@@ -73,7 +73,10 @@ public class WizardTests : IDisposable
         // Read as bytes, so a byte-order mark would stand in front of "@echo off".
         string bat = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(dir, "uninstall.bat")));
         Assert.StartsWith("@echo off\n", bat);
-        Assert.Contains($"rmdir /s /q \"{Path.Combine(root, "三叶 100%% 工具")}\"", bat);
+        // The script deletes itself with its folder, and cmd reads a batch file a line at a time, so
+        // it leaves the folder and reads the rest as one block before that.
+        Assert.Contains($"cd /d \"%TEMP%\"\n(\nrmdir /s /q \"{Path.Combine(root, "三叶 100%% 工具")}\"\n", bat);
+        Assert.EndsWith("\n)", bat);
     }
 
     [Fact]
