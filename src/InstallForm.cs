@@ -608,7 +608,7 @@ public class InstallForm : Form
                     // of 5 MB. If every read fills the 64 KB buffer, that is exactly every 80th
                     // chunk. The label and DoEvents repaint then run about once per 5 MB instead
                     // of on every chunk.
-                    if (written % (1024 * 1024 * 5) < 65536) // 5MB 刷新
+                    if (written % (1024 * 1024 * 5) < buffer.Length) // 5MB 刷新
                     {
                         lblInstallStatus.Text = $"正在释放程序文件... {written / 1024 / 1024}MB / {total / 1024 / 1024}MB";
                         Application.DoEvents();
